@@ -67,6 +67,9 @@ namespace mysqlxfer.Tests
             List<String> rows = sql("SELECT * FROM people");
             Assert.Equal(24, rows.Count);
             Assert.Equal("1|Smith, John|30", rows[0]);
+            // a field that is one quote, or opens a quote it never closes, does not stop the run
+            run("in.csv", "25,\",\",1\n26,b,\"1\n27,c,1\n", "-t", "-d", "DSN", "people", "in.csv");
+            Assert.Equal(new[] { "25|,|1", "27|c|1" }, sql("SELECT * FROM people WHERE id <> 26"));
         }
 
         [Fact]

@@ -132,7 +132,7 @@ namespace mysqlxfer
 
         protected static String stripQuotes(String value)
         {
-            if (value.Length > 0)
+            if (value.Length > 1)
             {
                 if (QUOTES.Contains(value[0].ToString()) && value[0] == value[value.Length - 1])
                     return value.Substring(1, value.Length - 2);
@@ -227,13 +227,13 @@ namespace mysqlxfer
                         { // value was enclosed in quotes so rejoin in case any field separators were actually in value
                             Char q = val[0];
                             StringBuilder newVal = new StringBuilder(val);
-                            do
+                            for (; i < vals.Length; i++)
                             {
                                 newVal.Append(fieldSep);
                                 newVal.Append(vals[i]);
                                 if (vals[i].Length > 0 && vals[i][vals[i].Length - 1] == q)
                                     break;
-                            } while (++i < vals.Length);
+                            }
                             i++;
                             val = stripQuotes(newVal.ToString());
                         }
