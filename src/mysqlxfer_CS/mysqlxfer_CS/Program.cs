@@ -181,19 +181,19 @@ namespace mysqlxfer
 
             OdbcConnection conn = new OdbcConnection(dsn);
             conn.Open();
-            OdbcCommand outfile = conn.CreateCommand();
+            OdbcCommand command = conn.CreateCommand();
 
             // process truncate request
             if (clArgs.ContainsKey("-t"))
             {
-                outfile.CommandText = string.Format("TRUNCATE TABLE {0};", tableName);
-                outfile.ExecuteNonQuery();
+                command.CommandText = string.Format("TRUNCATE TABLE {0};", tableName);
+                command.ExecuteNonQuery();
             }
 
             // now get number of lines in table, so skip that many lines from text file
-            outfile.CommandText = string.Format("SELECT COUNT(*) FROM {0}", tableName);
+            command.CommandText = string.Format("SELECT COUNT(*) FROM {0}", tableName);
             int lines = 0;
-            if (!Int32.TryParse(outfile.ExecuteScalar().ToString(), out lines))
+            if (!Int32.TryParse(command.ExecuteScalar().ToString(), out lines))
             {
                 Console.WriteLine("unable to determine current number of records in table");
             }
@@ -214,7 +214,7 @@ namespace mysqlxfer
             {
                 String[] vals = line.Split(fieldSep);
                 StringBuilder ins = new StringBuilder();
-                outfile.Parameters.Clear();
+                command.Parameters.Clear();
                 ins.Append(string.Format("INSERT INTO {0} VALUES(", tableName));
                 int i = 0;
                 Boolean first = true;
@@ -243,13 +243,13 @@ namespace mysqlxfer
                     else
                         first = false;
                     ins.Append('?');
-                    outfile.Parameters.AddWithValue("p" + outfile.Parameters.Count, val);
+                    command.Parameters.AddWithValue("p" + command.Parameters.Count, val);
                 }
                 ins.Append(')');
-                outfile.CommandText = ins.ToString();
+                command.CommandText = ins.ToString();
                 try
                 {
-                    if (outfile.ExecuteNonQuery() != 1 && errFile != null)
+                    if (command.ExecuteNonQuery() != 1 && errFile != null)
                     {
                         errFile.WriteLine(line);
                         errFile.Flush();
@@ -277,7 +277,7 @@ namespace mysqlxfer
                 Console.WriteLine("");
             Console.WriteLine("{0} rows inserted", count);
             // cleanup
-            outfile.Dispose();
+            command.Dispose();
             conn.Close();
             infile.Close();
             if (errFile != null)
